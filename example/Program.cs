@@ -58,7 +58,7 @@ namespace HDViewSL.Example
             }
         }
 
-        public T Named<T>(string name) => (T)Page.FindName(name);
+        T Named<T>(string name) => (T)Page.FindName(name);
 
         // 1: multiScaleImage; 2: the second image in layoutRoot, while a 360 mode shows it.
         public MultiScaleImage Image(int number) => number == 1

@@ -141,7 +141,6 @@ namespace System.Windows
         int operations;
 
         public override void Post(SendOrPostCallback callback, object state) { lock (posted) posted.Enqueue((callback, state)); }
-        public override void Send(SendOrPostCallback callback, object state) => callback(state);
         public override void OperationStarted() => Interlocked.Increment(ref operations);
         public override void OperationCompleted() => Interlocked.Decrement(ref operations);
         public override SynchronizationContext CreateCopy() => this;

@@ -42,16 +42,16 @@ namespace System.Windows.Media
 
     public class DeepZoomImageTileSource : MultiScaleTileSource
     {
+        readonly Uri sourceUri;
         Uri address;
         string format;
 
-        public DeepZoomImageTileSource(Uri sourceUri) { UriSource = sourceUri; }
-        public Uri UriSource { get; }
+        public DeepZoomImageTileSource(Uri sourceUri) { this.sourceUri = sourceUri; }
 
         internal override void Open()
         {
             // A relative address is taken against the plug-in's own address.
-            address = UriSource.IsAbsoluteUri ? UriSource : new Uri(Application.Current.Host.Source, UriSource);
+            address = sourceUri.IsAbsoluteUri ? sourceUri : new Uri(Application.Current.Host.Source, sourceUri);
             XElement image = XElement.Parse(Read(address));
             XElement size = image.Elements().First(e => e.Name.LocalName == "Size");
             TileWidth = TileHeight = (int)image.Attribute("TileSize");
@@ -113,9 +113,9 @@ namespace System.Windows.Controls
             {
                 opening.Open();
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                ImageOpenFailed?.Invoke(this, new ExceptionRoutedEventArgs(error));
+                ImageOpenFailed?.Invoke(this, new ExceptionRoutedEventArgs());
                 return;
             }
             AspectRatio = opening.ImageWidth / opening.ImageHeight;

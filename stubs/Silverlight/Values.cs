@@ -36,11 +36,7 @@ namespace System.Windows
 
     public class RoutedEventArgs : EventArgs { }
 
-    public class ExceptionRoutedEventArgs : RoutedEventArgs
-    {
-        public ExceptionRoutedEventArgs(Exception error) { ErrorException = error; }
-        public Exception ErrorException { get; }
-    }
+    public class ExceptionRoutedEventArgs : RoutedEventArgs { }
 
     public class SizeChangedEventArgs : RoutedEventArgs
     {
