@@ -13,7 +13,7 @@ namespace HDViewSL.Example
     {
         static readonly Dictionary<string, string> MouseEvents = new Dictionary<string, string>
         {
-            ["down"] = "MouseLeftButtonDown", ["move"] = "MouseMove", ["up"] = "MouseLeftButtonUp",
+            ["down"] = "MouseLeftButtonDown", ["up"] = "MouseLeftButtonUp",
             ["enter"] = "MouseEnter", ["leave"] = "MouseLeave",
         };
 

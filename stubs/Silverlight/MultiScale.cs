@@ -11,7 +11,7 @@ namespace System.Windows.Media
         static readonly HttpClient Http = new HttpClient();
 
         internal double ImageWidth, ImageHeight;
-        internal int TileWidth, TileHeight, TileOverlap;
+        internal int TileWidth, TileHeight;
 
         protected MultiScaleTileSource() { }
 
@@ -21,7 +21,6 @@ namespace System.Windows.Media
             ImageHeight = imageHeight;
             TileWidth = tileWidth;
             TileHeight = tileHeight;
-            TileOverlap = tileOverlap;
         }
 
         protected abstract void GetTileLayers(int tileLevel, int tilePositionX, int tilePositionY, IList<object> tileImageLayerSources);
@@ -55,7 +54,6 @@ namespace System.Windows.Media
             XElement image = XElement.Parse(Read(address));
             XElement size = image.Elements().First(e => e.Name.LocalName == "Size");
             TileWidth = TileHeight = (int)image.Attribute("TileSize");
-            TileOverlap = (int)image.Attribute("Overlap");
             format = (string)image.Attribute("Format");
             ImageWidth = (int)size.Attribute("Width");
             ImageHeight = (int)size.Attribute("Height");

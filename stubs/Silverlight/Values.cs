@@ -17,8 +17,8 @@ namespace System.Windows
     public struct Size
     {
         public Size(double width, double height) { Width = width; Height = height; }
-        public double Width { get; set; }
-        public double Height { get; set; }
+        public double Width { get; }
+        public double Height { get; }
     }
 
     public struct Rect
