@@ -919,7 +919,8 @@ namespace HDViewSL
                     {
                         // Compute the new vertical origin and determine which of the two displayed images
                         // covers the origin of the viewport.
-                        count = (int)Math.Floor(viewportOrigin.Y / LogicalBounds.Height);
+                        // The image starts at LogicalBounds.Top, which is above 0 for a lower-left origin.
+                        count = (int)Math.Floor((viewportOrigin.Y - LogicalBounds.Top) / LogicalBounds.Height);
                         relativeLocation = viewportOrigin.Y - LogicalBounds.Height * count;
                         visibleImageIndex = Math.Abs(count % 2);
 
@@ -1059,7 +1060,9 @@ namespace HDViewSL
                         webClient = new WebClient();
 
                         Uri sourceUri;
-                        if (!Uri.TryCreate(url, UriKind.Absolute, out sourceUri))
+                        // On Unix, Uri reads a path such as '/a.xml' as an absolute file URI; here it
+                        // is a path on the document's server.
+                        if (!Uri.TryCreate(url, UriKind.Absolute, out sourceUri) || url.StartsWith("/", StringComparison.Ordinal))
                         {
                             // The given source was not an absolute URI, so combine
                             // it with the URI of the current document file to make
@@ -1142,6 +1145,10 @@ namespace HDViewSL
         private void UseDeepZoomSource(Uri newSource)
         {
             ImageSet = null;
+            // A Deep Zoom image is flat, and its width is unknown, so an earlier image set's mode
+            // and size don't carry over.
+            DisplayMode = DisplayMode.Normal;
+            ImageWidth = ImageHeight = 0;
             // NaN tells MultiScaleImage_ImageOpenSucceeded to take the aspect ratio and bounds
             // from the loaded image.
             ImageAspectRatio = double.NaN;

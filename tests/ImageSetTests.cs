@@ -20,7 +20,7 @@ namespace HDViewSL.Tests
 
         [Theory]
         [InlineData("projection='Cylindrical' thetaMin='-180' thetaMax='179.8'", DisplayMode.Horizontal360)]
-        [InlineData("projection='sphericalTransverse' phiMin='0' phiMax='360'", DisplayMode.Vertical360)]
+        [InlineData("projection='sphericalTransverse' phiMin='0' phiMax='360' origin='lowerLeft'", DisplayMode.Vertical360)]
         [InlineData("projection='spherical' thetaMin='0' thetaMax='359.5'", DisplayMode.Normal)]
         public void ProjectionSpanningAFullTurnRepeatsTheImage(string projection, DisplayMode mode)
         {
@@ -28,6 +28,7 @@ namespace HDViewSL.Tests
 
             Assert.Equal(mode, host.Page.DisplayMode);
             Assert.Equal(mode != DisplayMode.Normal, host.Image(2) != null);
+            Assert.NotEmpty(host.Image(1).DrawnTiles);
         }
 
         [Theory]

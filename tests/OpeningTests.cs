@@ -40,9 +40,9 @@ namespace HDViewSL.Tests
         public void AddressIsDownloadedAndItsEmbeddedTypePicksTheImageSet()
         {
             string xml = "<doc><imageset url='a/{l}.jpg' width='10' height='10'/><other>" + Set("width='20' height='10'") + "</other></doc>";
-            using var server = new Server(("page.html", "<html/>"), ("set.xml", xml));
+            using var server = new Server(("sub/page.html", "<html/>"), ("set.xml", xml));
 
-            Host host = Start("--page", server.Address + "page.html", "source=set.xml//other");
+            Host host = Start("--page", server.Address + "sub/page.html", "source=/set.xml//other");
 
             Assert.Equal(20, host.Page.ImageSet.Width);
             Assert.Equal(server.Address + "0_0_0.jpg", host.Image(1).DrawnTiles.Single().ToString());
@@ -53,12 +53,19 @@ namespace HDViewSL.Tests
         {
             string dzi = "<Image TileSize='256' Overlap='1' Format='png'><Size Width='1000' Height='500'/></Image>";
             using var server = new Server(("page.html", "<html/>"), ("a.dzi", dzi));
+            Host host = Start("--page", server.Address + "page.html", "source=" + Set("width='3000' height='2000' projection='cylindrical' thetaMin='0' thetaMax='360'"));
 
-            Host host = Start("--page", server.Address + "page.html", "source=a.dzi");
+            Assert.Equal(DisplayMode.Horizontal360, host.Page.DisplayMode);
+            host.Page.Source = "a.dzi";
+            host.Settle();
 
             Assert.Null(host.Page.ImageSet);
+            Assert.Equal(DisplayMode.Normal, host.Page.DisplayMode);
+            Assert.Null(host.Image(2));
             Assert.Equal(0.5, host.Page.LogicalBounds.Height);
             Assert.Contains(server.Address + "a_files/10/3_1.png", host.Image(1).DrawnTiles.Select(tile => tile.ToString()));
+            host.Page.Zoom = 100;
+            Assert.Equal(8, host.Page.Zoom);
         }
 
         [Theory]
