@@ -141,7 +141,6 @@ namespace System.Windows.Controls
 {
     public class Control : FrameworkElement
     {
-        public bool IsTabStop { get; set; }
         public bool Focus() => true;
     }
 
@@ -188,7 +187,6 @@ namespace System.Windows.Controls
     public class Border : FrameworkElement
     {
         FrameworkElement child;
-        public Brush Background { get; set; }
         public UIElement Child
         {
             get => child;
@@ -215,7 +213,6 @@ namespace System.Windows.Controls.Primitives
 {
     public class ButtonBase : Control
     {
-        public object Content { get; set; }
         public event RoutedEventHandler Click;
     }
 

@@ -68,16 +68,9 @@ namespace System.Windows.Media
         public static Color Black => Color.FromArgb(255, 0, 0, 0);
         public static Color White => Color.FromArgb(255, 255, 255, 255);
 
-        // Reads a colour name or #AARRGGBB, as XAML writes brushes.
-        internal static Color Parse(string text)
-        {
-            if (!text.StartsWith('#'))
-            {
-                return (Color)typeof(Colors).GetProperty(text, BindingFlags.Public | BindingFlags.Static).GetValue(null);
-            }
-            uint argb = Convert.ToUInt32(text.Substring(1), 16);
-            return Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
-        }
+        // Reads a colour name, as XAML writes brushes.
+        internal static Color Parse(string text) =>
+            (Color)typeof(Colors).GetProperty(text, BindingFlags.Public | BindingFlags.Static).GetValue(null);
     }
 
     public abstract class Brush { }
