@@ -634,7 +634,7 @@ namespace HDViewSL
             }
         }
 
-        private void CompositionTarget_Rendering(Object sender, EventArgs e)
+        private void CompositionTarget_Rendering(object sender, EventArgs e)
         {
             // Whether another frame must be rendered.
             bool needsRerender = false;
@@ -674,28 +674,28 @@ namespace HDViewSL
                 {
                     // Fraction of change that is applied to current value in a frame
                     // Change the coefficients to control the rate at which the current center and zoom converge on the target center and zoom
-                    double ck = 1 - DragCoefficient;
+                    double changeFraction = 1 - DragCoefficient;
 
                     // Apply a change to the current center and zoom based on the target center and zoom
-                    double zoomChangeTemp = DragCoefficient * currentCenter.X + ck * targetCenter.X;
-                    double zoomWidthChange = DragCoefficient * currentCenter.Y + ck * targetCenter.Y;
+                    double newCenterX = DragCoefficient * currentCenter.X + changeFraction * targetCenter.X;
+                    double newCenterY = DragCoefficient * currentCenter.Y + changeFraction * targetCenter.Y;
                     // Zoom is eased harmonically, which moves the visible viewport width
                     // (proportional to 1 / zoom) 10% of the way per frame. Easing from zoom 1
                     // toward 2, the next value is 1 / (0.9 + 0.05) ≈ 1.053.
-                    double zoomChange = 1 / (DragCoefficient / currentZoom + ck / targetZoom);
+                    double newZoom = 1 / (DragCoefficient / currentZoom + changeFraction / targetZoom);
 
                     // Check the maximum change in any pixel
-                    double gz = elementWidth * zoomChange / viewportScale;
-                    double xPixelChange = Math.Abs(zoomChangeTemp - currentCenter.X) * gz;
-                    double yPixelChange = Math.Abs(zoomWidthChange - currentCenter.Y) * gz;
-                    double zoomChangeSize = Math.Abs(zoomChange - currentZoom) / currentZoom;
+                    double pixelsPerUnit = elementWidth * newZoom / viewportScale;
+                    double xPixelChange = Math.Abs(newCenterX - currentCenter.X) * pixelsPerUnit;
+                    double yPixelChange = Math.Abs(newCenterY - currentCenter.Y) * pixelsPerUnit;
+                    double relativeZoomChange = Math.Abs(newZoom - currentZoom) / currentZoom;
 
                     // If all changes are below threshold, no more rendering is needed
-                    needsRerender = xPixelChange >= PixelChangeThreshold || yPixelChange >= PixelChangeThreshold || zoomChangeSize >= ZoomChangeThreshold;
+                    needsRerender = xPixelChange >= PixelChangeThreshold || yPixelChange >= PixelChangeThreshold || relativeZoomChange >= ZoomChangeThreshold;
 
                     // Update the current center and zoom
-                    currentCenter = new Point(zoomChangeTemp, zoomWidthChange);
-                    currentZoom = zoomChange;
+                    currentCenter = new Point(newCenterX, newCenterY);
+                    currentZoom = newZoom;
                 }
 
                 Render();
