@@ -555,13 +555,13 @@ namespace HDViewSL
         private void Pan(double deltaX, double deltaY)
         {
             // Convert deltaX and deltaY to logical coordinates.
-            var fViewportWidthCoefficient = multiScaleImage.ViewportWidth / multiScaleImage.ActualWidth;
+            var unitsPerPixel = multiScaleImage.ViewportWidth / multiScaleImage.ActualWidth;
 
             // Update the target center.
-            targetCenter.X -= fViewportWidthCoefficient * deltaX;
+            targetCenter.X -= unitsPerPixel * deltaX;
             // Y uses the same coefficient because ViewportWidth fixes one scale for both axes.
             // With ViewportWidth 0.5 and ActualWidth 1000, 50 pixels is 0.025 logical units.
-            targetCenter.Y -= fViewportWidthCoefficient * deltaY;
+            targetCenter.Y -= unitsPerPixel * deltaY;
 
             // Writing the field directly bypasses the TargetCenter setter, so there is no 360 wrap
             // here. The next frame clamps the result.
@@ -595,22 +595,22 @@ namespace HDViewSL
         // Move the given point to the copy closest to the current center, based on the current display mode.
         private Point ClosestPoint(Point p)
         {
-            double deltaX, deltaY, newWidth, newHeight;
+            double deltaX, deltaY, width, height;
             if (DisplayMode == DisplayMode.Horizontal360)
             {
                 deltaX = p.X - currentCenter.X;
-                newWidth = LogicalBounds.Width;
+                width = LogicalBounds.Width;
                 // Math.Round wraps the offset to within about half a period of the current center,
                 // so the point moves to the copy nearest the view. With width 1, center 0.2 and p
                 // 1.9, the offset 1.7 becomes -0.3 and p becomes -0.1.
-                deltaX -= newWidth * Math.Round(deltaX / newWidth);
+                deltaX -= width * Math.Round(deltaX / width);
                 p.X = currentCenter.X + deltaX;
             }
             else if (DisplayMode == DisplayMode.Vertical360)
             {
                 deltaY = p.Y - currentCenter.Y;
-                newHeight = LogicalBounds.Height;
-                deltaY -= newHeight * Math.Round(deltaY / newHeight);
+                height = LogicalBounds.Height;
+                deltaY -= height * Math.Round(deltaY / height);
                 p.Y = currentCenter.Y + deltaY;
             }
 
@@ -796,13 +796,13 @@ namespace HDViewSL
                 var corner = new Point(center.X - 0.5 * viewportScale / zoom, center.Y - 0.5 * viewportScale / zoom / elementAspectRatio);
 
                 // Get the number of pixels per logical unit
-                double viewportWidth = elementWidth / viewportScale * zoom;
+                double pixelsPerUnit = elementWidth / viewportScale * zoom;
                 double left, right;
                 if (DisplayMode != DisplayMode.Horizontal360)
                 {
                     // Adjust the horizontal position (if needed) to appear centered
-                    left = (LogicalBounds.Left - corner.X) * viewportWidth;
-                    right = (LogicalBounds.Right - corner.X) * viewportWidth;
+                    left = (LogicalBounds.Left - corner.X) * pixelsPerUnit;
+                    right = (LogicalBounds.Right - corner.X) * pixelsPerUnit;
                     // An image narrower than the element less both margins is centered on this
                     // axis, whatever center was requested.
                     if (right - left < elementWidth - 2.0 * emptyMargin)
@@ -815,14 +815,14 @@ namespace HDViewSL
                         // edge is pinned at exactly emptyMargin. Example: with an 800-pixel
                         // element, a 40-pixel margin and an image spanning 1000 px whose left edge
                         // is at 100 px, the left edge moves to 40 px.
-                        corner.X = LogicalBounds.Left - emptyMargin / viewportWidth;
+                        corner.X = LogicalBounds.Left - emptyMargin / pixelsPerUnit;
                         center.X = corner.X + 0.5 * viewportScale / zoom;
                     }
                     else if (right < elementWidth - emptyMargin)
                     {
                         // The right edge is pinned the same way, emptyMargin pixels inside the
                         // element's right side.
-                        corner.X = LogicalBounds.Right - (elementWidth - emptyMargin) / viewportWidth;
+                        corner.X = LogicalBounds.Right - (elementWidth - emptyMargin) / pixelsPerUnit;
                         center.X = corner.X + 0.5 * viewportScale / zoom;
                     }
                 }
@@ -831,8 +831,8 @@ namespace HDViewSL
                 if (DisplayMode != DisplayMode.Vertical360)
                 {
                     // Adjust the vertical position (if needed) to appear centered
-                    top = (LogicalBounds.Top - corner.Y) * viewportWidth;
-                    bottom = (LogicalBounds.Bottom - corner.Y) * viewportWidth;
+                    top = (LogicalBounds.Top - corner.Y) * pixelsPerUnit;
+                    bottom = (LogicalBounds.Bottom - corner.Y) * pixelsPerUnit;
                     // These are the vertical counterparts of the rules above, measured against
                     // elementHeight.
                     if (bottom - top < elementHeight - 2.0 * emptyMargin)
@@ -841,12 +841,12 @@ namespace HDViewSL
                     }
                     else if (top > emptyMargin)
                     {
-                        corner.Y = LogicalBounds.Top - emptyMargin / viewportWidth;
+                        corner.Y = LogicalBounds.Top - emptyMargin / pixelsPerUnit;
                         center.Y = corner.Y + 0.5 * viewportScale / zoom / elementAspectRatio;
                     }
                     else if (bottom < elementHeight - emptyMargin)
                     {
-                        corner.Y = LogicalBounds.Bottom - (elementHeight - emptyMargin) / viewportWidth;
+                        corner.Y = LogicalBounds.Bottom - (elementHeight - emptyMargin) / pixelsPerUnit;
                         center.Y = corner.Y + 0.5 * viewportScale / zoom / elementAspectRatio;
                     }
                 }
@@ -864,32 +864,32 @@ namespace HDViewSL
                 isViewportInitialized = true;
 
                 // Current viewportOrigin and viewportWidth
-                double xViewportWidth = viewportScale / currentZoom;
+                double viewportWidth = viewportScale / currentZoom;
                 double elementAspectRatio = elementWidth / elementHeight;
 
                 // Specify the coordinates of the upper-left corner of the viewport.
                 Point viewportOrigin = new Point(
-                    currentCenter.X - 0.5 * xViewportWidth,
-                    currentCenter.Y - 0.5 * xViewportWidth / elementAspectRatio);
+                    currentCenter.X - 0.5 * viewportWidth,
+                    currentCenter.Y - 0.5 * viewportWidth / elementAspectRatio);
 
                 if (DisplayMode == DisplayMode.Normal)
                 {
                     // Update the viewport
-                    multiScaleImage.ViewportWidth = xViewportWidth;
+                    multiScaleImage.ViewportWidth = viewportWidth;
                     multiScaleImage.ViewportOrigin = viewportOrigin;
                 }
                 else
                 {
                     // This is element pixels per logical unit, so its reciprocal below is the
                     // logical size of one pixel.
-                    double unitsPerPixel = elementWidth / xViewportWidth;
+                    double pixelsPerUnit = elementWidth / viewportWidth;
 
                     // Initialize the origins of multiScaleImage and multiScaleImage2.
                     Point[] viewportOrigins = new Point[2];
                     viewportOrigins[0] = viewportOrigins[1] = viewportOrigin;
 
-                    // Initialize which copy is on top
-                    bool isFirstImageOnTop = true;
+                    // Initialize which copy covers the viewport origin
+                    bool isFirstImageVisible = true;
 
                     // Initialize variables that will be used in conditional code
                     int count;
@@ -908,11 +908,11 @@ namespace HDViewSL
                         visibleImageIndex = Math.Abs(count % 2);
 
                         // Adjacent Image Offset:
-                        adjacentOffset = LogicalBounds.Width - 1 / unitsPerPixel;
+                        adjacentOffset = LogicalBounds.Width - 1 / pixelsPerUnit;
                         viewportOrigins[visibleImageIndex].X = relativeLocation;
                         viewportOrigins[1 - visibleImageIndex].X = relativeLocation - adjacentOffset;
 
-                        isFirstImageOnTop = visibleImageIndex == 0;
+                        isFirstImageVisible = visibleImageIndex == 0;
 
                     }
                     else
@@ -924,24 +924,24 @@ namespace HDViewSL
                         relativeLocation = viewportOrigin.Y - LogicalBounds.Height * count;
                         visibleImageIndex = Math.Abs(count % 2);
 
-                        adjacentOffset = LogicalBounds.Height - 1 / unitsPerPixel;
+                        adjacentOffset = LogicalBounds.Height - 1 / pixelsPerUnit;
                         viewportOrigins[visibleImageIndex].Y = relativeLocation;
                         viewportOrigins[1 - visibleImageIndex].Y = relativeLocation - adjacentOffset;
 
-                        isFirstImageOnTop = visibleImageIndex == 0;
+                        isFirstImageVisible = visibleImageIndex == 0;
                     }
 
                     // Update the viewport for the original MultiScaleImage.
-                    multiScaleImage.ViewportWidth = xViewportWidth;
+                    multiScaleImage.ViewportWidth = viewportWidth;
                     multiScaleImage.ViewportOrigin = viewportOrigins[0];
                     // The copy covering the viewport origin gets ZIndex 0 and the adjacent copy 1,
                     // so the adjacent copy is drawn in the shared pixel.
-                    multiScaleImage.SetValue(Canvas.ZIndexProperty, isFirstImageOnTop ? 0 : 1);
+                    multiScaleImage.SetValue(Canvas.ZIndexProperty, isFirstImageVisible ? 0 : 1);
 
                     // Update the viewport for the new MultiScaleImage.
-                    multiScaleImage2.ViewportWidth = xViewportWidth;
+                    multiScaleImage2.ViewportWidth = viewportWidth;
                     multiScaleImage2.ViewportOrigin = viewportOrigins[1];
-                    multiScaleImage2.SetValue(Canvas.ZIndexProperty, isFirstImageOnTop ? 1 : 0);
+                    multiScaleImage2.SetValue(Canvas.ZIndexProperty, isFirstImageVisible ? 1 : 0);
                 }
 
                 // ViewChanged fires on every rendered frame, including each step of an animation.
