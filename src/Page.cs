@@ -492,7 +492,7 @@ namespace HDViewSL
                 // the current viewport width. However, make sure maxZoom is never less than 1,
                 // because that would prevent the initial view of the image from filling the
                 // viewport.
-                maxZoom = Math.Max(1.0, maxPixelMagnification * ImageWidth / elementWidth);
+                maxZoom = Math.Max(DefaultMinZoom, maxPixelMagnification * ImageWidth / elementWidth);
             }
             else
             {
